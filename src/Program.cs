@@ -16,7 +16,7 @@ namespace Welraro.ProjectorTool
         [STAThread]
         private static void Main(string[] args)
         {
-            bool autoApply = true;
+            bool autoApply = false;
             bool trayOnly = false;
             foreach (string arg in args)
             {

@@ -1,0 +1,8 @@
+namespace Welraro.ProjectorTool
+{
+    internal enum ChromeGlyph
+    {
+        Minimize,
+        Close
+    }
+}
