@@ -41,7 +41,7 @@ namespace Welraro.ProjectorTool
         private const int ErrorAccessDenied = 5;
         private const int ErrorNotSupported = 50;
         private const int ErrorGenFailure = 31;
-        private const int ErrorBadConfiguration = 160;
+        private const int ErrorBadConfiguration = 1610;
         /// <summary>
         /// Size of one DISPLAYCONFIG_PATH_INFO record: 20 bytes of source info, 48 of target info
         /// and 4 of flags. The path-walking offsets below depend on it.
@@ -619,9 +619,9 @@ namespace Welraro.ProjectorTool
                 case -3:
                     return "显示模式未能写入系统配置";
                 case -4:
-                    return "显示模式参数无效";
-                case -5:
                     return "显示模式标志无效";
+                case -5:
+                    return "显示模式参数无效";
                 case -6:
                     return "双屏模式参数无效";
                 case -7:

@@ -130,6 +130,25 @@ namespace Welraro.ProjectorTool.Tests
         }
 
         [Fact]
+        public void Main_WithoutTheAutoSwitchLeavesTheDisplayAlone()
+        {
+            DisplayState.Write("");
+            // Closes the window once the start has settled, after a queued auto setup would have run.
+            EventHandler close = null;
+            close = delegate
+            {
+                MainForm form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+                if (form == null || !All(form).OfType<Button>().First().Enabled) return;
+                Application.Idle -= close;
+                form.Close();
+            };
+            Application.Idle += close;
+            typeof(MainForm).Assembly.GetType("Welraro.ProjectorTool.Program")
+                .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] });
+            Assert.Equal("", DisplayState.Read());
+        }
+
+        [Fact]
         public void TrayOnly_StaysHiddenUntilTheSecondStartShowsIt()
         {
             DisplayState.Write("");

@@ -78,7 +78,7 @@ namespace Welraro.ProjectorTool.Tests
             DisplayState.Write("monitors 1\ntopology single\n");
             DisplayOperationResult result = NativeDisplay.ApplyTopology(ProjectionTopology.Clone);
             Assert.False(result.Success);
-            Assert.Equal(160, result.Code);
+            Assert.Equal(1610, result.Code);
             Assert.Equal("没有可用的复制显示配置；备用方式：找不到系统显示切换组件", result.Message);
             Assert.Equal(ProjectionTopology.Single, NativeDisplay.Capture().Topology);
         }
