@@ -304,9 +304,9 @@ namespace Welraro.ProjectorTool
                     int offset = i * PathInfoSize;
                     // Offset 0 is the source adapter LUID and offset 8 the source id. Paths with
                     // the same pair share one source.
-                    long id = Marshal.ReadInt64(paths, offset);
-                    int modeIndex = Marshal.ReadInt32(paths, offset + 8);
-                    sources.Add(id.ToString("X16") + ":" + modeIndex);
+                    long adapterId = Marshal.ReadInt64(paths, offset);
+                    int sourceId = Marshal.ReadInt32(paths, offset + 8);
+                    sources.Add(adapterId.ToString("X16") + ":" + sourceId);
                 }
                 sourceCount = sources.Count;
                 return pathCount > 0;
