@@ -335,14 +335,10 @@ namespace Welraro.ProjectorTool
         /// </summary>
         public static bool TryFindTargetMode(out DevMode target, out string description)
         {
-            DevMode exact;
-            exact = default(DevMode);
-            DevMode fallback;
-            fallback = default(DevMode);
-            DevMode fallback32;
-            fallback32 = default(DevMode);
-            DevMode firstAnyFormat;
-            firstAnyFormat = default(DevMode);
+            DevMode exact = default(DevMode);
+            DevMode fallback = default(DevMode);
+            DevMode fallback32 = default(DevMode);
+            DevMode firstAnyFormat = default(DevMode);
             bool hasExact = false;
             bool hasFallback = false;
             bool hasFallback32 = false;
