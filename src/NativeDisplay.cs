@@ -429,7 +429,7 @@ namespace Welraro.ProjectorTool
             }
             if (native.DisplayFrequency <= 0)
             {
-                native.Fields = native.Fields & ~DmDisplayFrequency;
+                native.Fields &= ~DmDisplayFrequency;
             }
             int result = ChangeDisplaySettingsEx(null, ref native, IntPtr.Zero, CdsUpdateRegistry, IntPtr.Zero);
             if (result == DispChangeSuccessful)
@@ -477,11 +477,11 @@ namespace Welraro.ProjectorTool
             native.Fields = DmPelsWidth | DmPelsHeight;
             if (native.BitsPerPel > 0)
             {
-                native.Fields = native.Fields | DmBitsPerPel;
+                native.Fields |= DmBitsPerPel;
             }
             if (native.DisplayFrequency > 0)
             {
-                native.Fields = native.Fields | DmDisplayFrequency;
+                native.Fields |= DmDisplayFrequency;
             }
 
             int result = ChangeDisplaySettingsEx(null, ref native, IntPtr.Zero, CdsUpdateRegistry, IntPtr.Zero);
